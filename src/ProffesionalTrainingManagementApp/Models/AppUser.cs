@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Identity;
+
+namespace ProffesionalTrainingManagementApp.Models
+{
+    public class AppUser : IdentityUser
+    {
+    }
+}
