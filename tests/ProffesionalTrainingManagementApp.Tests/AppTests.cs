@@ -36,12 +36,12 @@ namespace ProffesionalTrainingManagementApp.Tests
             _app = app;
         }
 
-        // Reads the antiforgery token from the page at url, then posts the fields to action, or back to url.
+        // Reads the antiforgery token from the page at url, then posts the fields to action, or back to url, and fails on an error.
         private static async Task<string> PostForm(HttpClient client, string url, Dictionary<string, string> fields, string action = null)
         {
             var page = await client.GetStringAsync(url);
             fields["__RequestVerificationToken"] = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-            var response = await client.PostAsync(action ?? url, new FormUrlEncodedContent(fields));
+            var response = (await client.PostAsync(action ?? url, new FormUrlEncodedContent(fields))).EnsureSuccessStatusCode();
             return await response.Content.ReadAsStringAsync();
         }
 
