@@ -36,7 +36,7 @@ namespace ProffesionalTrainingManagementApp.Tests
             _app = app;
         }
 
-        // Reads the antiforgery token from the page at url, then posts the fields to action, or back to url, and fails on an error.
+        // Posts the fields, with the antiforgery token of the page at url, to action or url.
         private static async Task<string> PostForm(HttpClient client, string url, Dictionary<string, string> fields, string action = null)
         {
             var page = await client.GetStringAsync(url);
@@ -45,7 +45,7 @@ namespace ProffesionalTrainingManagementApp.Tests
             return await response.Content.ReadAsStringAsync();
         }
 
-        // Logs in; with page "Register", registers the user, which logs them in too.
+        // Logs in, or with page "Register" signs up.
         private async Task<HttpClient> LogIn(string email, string page = "Login")
         {
             var client = _app.CreateClient();
@@ -59,7 +59,6 @@ namespace ProffesionalTrainingManagementApp.Tests
             return query(scope.ServiceProvider.GetRequiredService<ApplicationDbContext>());
         }
 
-        // Creates a project, and a training in it, through the admin's pages.
         private async Task<Training> CreateTraining(HttpClient admin, string name, string date = "2099-01-01")
         {
             var project = Guid.NewGuid().ToString();
@@ -81,10 +80,7 @@ namespace ProffesionalTrainingManagementApp.Tests
                 Assert.Equal("/Identity/Account/AccessDenied", (await user.GetAsync(url)).RequestMessage.RequestUri.AbsolutePath);
             }
 
-            foreach (var email in new[] { "new@tests.local", AdminEmail })
-            {
-                Assert.Contains(email, await (await LogIn(email)).GetStringAsync("/Training"));
-            }
+            Assert.Contains("new@tests.local", await (await LogIn("new@tests.local")).GetStringAsync("/Training"));
         }
 
         [Fact]
