@@ -108,8 +108,9 @@ namespace ProffesionalTrainingManagementApp.Tests
             var past = await CreateTraining(admin, "Past training", "2020-01-01");
             var user = await LogIn("signer@tests.local", "Register");
 
-            await user.GetAsync($"/Training/Signup/{future.Id}");
-            var mine = await user.GetStringAsync($"/Training/Signup/{past.Id}?returnUrl=/Training/MyTrainings");
+            Assert.False((await user.GetAsync($"/Training/Signup/{future.Id}")).IsSuccessStatusCode);
+            await PostForm(user, "/Training", new(), $"/Training/Signup/{future.Id}");
+            var mine = await PostForm(user, "/Training", new(), $"/Training/Signup/{past.Id}?returnUrl=/Training/MyTrainings");
             Assert.Contains("Successfully signed up", mine);
             Assert.Contains("Future training", mine);
             Assert.Contains("Past training", mine);
@@ -118,7 +119,7 @@ namespace ProffesionalTrainingManagementApp.Tests
             Assert.Contains("Future training", upcoming);
             Assert.DoesNotContain("Past training", upcoming);
 
-            mine = await user.GetStringAsync($"/Training/SignOff/{future.Id}?returnUrl=/Training/MyTrainings");
+            mine = await PostForm(user, "/Training", new(), $"/Training/SignOff/{future.Id}?returnUrl=/Training/MyTrainings");
             Assert.Contains("Successfully signed off", mine);
             Assert.DoesNotContain("Future training", mine);
         }
@@ -130,7 +131,7 @@ namespace ProffesionalTrainingManagementApp.Tests
             var training = await CreateTraining(admin, "Attended training");
             foreach (var email in new[] { "one@tests.local", "two@tests.local" })
             {
-                await (await LogIn(email, "Register")).GetAsync($"/Training/Signup/{training.Id}");
+                await PostForm(await LogIn(email, "Register"), "/Training", new(), $"/Training/Signup/{training.Id}");
             }
 
             var keys = Query(db => db.UserTrainings.Where(ut => ut.TrainingId == training.Id).Select(ut => ut.AppUserId + "-" + ut.TrainingId).ToList());

@@ -192,6 +192,8 @@ namespace ProffesionalTrainingManagementApp.Controllers
         }
 
         // Trainings/Signup
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> Signup(int id, string returnUrl)
         {
             var training = await _db.Trainings.FindAsync(id);
@@ -226,6 +228,8 @@ namespace ProffesionalTrainingManagementApp.Controllers
 
 
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> SignOff(int id, string returnUrl)
         {
             var training = await _db.Trainings
