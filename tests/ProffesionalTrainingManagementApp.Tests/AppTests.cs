@@ -110,6 +110,7 @@ namespace ProffesionalTrainingManagementApp.Tests
 
             Assert.False((await user.GetAsync($"/Training/Signup/{future.Id}")).IsSuccessStatusCode);
             await PostForm(user, "/Training", new(), $"/Training/Signup/{future.Id}");
+            await PostForm(user, "/Training", new(), $"/Training/Signup/{future.Id}");
             var mine = await PostForm(user, "/Training", new(), $"/Training/Signup/{past.Id}?returnUrl=/Training/MyTrainings");
             Assert.Contains("Successfully signed up", mine);
             Assert.Contains("Future training", mine);

@@ -214,7 +214,10 @@ namespace ProffesionalTrainingManagementApp.Controllers
                 TrainingId = id
             };
 
-            _db.UserTrainings.Add(userTraining);
+            if (await _db.UserTrainings.FindAsync(user.Id, id) == null)
+            {
+                _db.UserTrainings.Add(userTraining);
+            }
             await _db.SaveChangesAsync();
             TempData["Message"] = "Successfully signed up for the training!";
 
