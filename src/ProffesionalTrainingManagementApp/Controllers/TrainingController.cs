@@ -277,7 +277,7 @@ namespace ProffesionalTrainingManagementApp.Controllers
 
         public async Task<IActionResult> MyTrainings()
         {
-            var userId = User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier);
+            var userId = User.FindFirstValue(ClaimTypes.NameIdentifier);
 
             var userTrainings = await _db.UserTrainings
                                          .Include(tt => tt.Training)
@@ -299,7 +299,7 @@ namespace ProffesionalTrainingManagementApp.Controllers
 
         public async Task<IActionResult> UpcomingTrainings()
         {
-            var userId = User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier);
+            var userId = User.FindFirstValue(ClaimTypes.NameIdentifier);
 
             // Load all upcoming trainings
             var upcomingTrainings = await _db.Trainings
