@@ -280,10 +280,10 @@ namespace ProffesionalTrainingManagementApp.Controllers
             var userId = User.FindFirstValue(ClaimTypes.NameIdentifier);
 
             var userTrainings = await _db.UserTrainings
-                                         .Include(tt => tt.Training)
+                                         .Include(ut => ut.Training)
                                          .ThenInclude(t => t.Project)
-                                         .Where(tt => tt.AppUserId == userId)
-                                         .Select(tt => tt.Training)
+                                         .Where(ut => ut.AppUserId == userId)
+                                         .Select(ut => ut.Training)
                                          .ToListAsync();
 
             var isSignedUp = userTrainings.ToDictionary(training => training.Id, training => true);
